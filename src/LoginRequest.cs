@@ -1,0 +1,6 @@
+public class LoginRequest
+{
+    public string? Username { get; set; }
+    public string? Password { get; set; }
+    public string? Retoken { get; set; }
+}

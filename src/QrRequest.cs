@@ -1,0 +1,5 @@
+public class QrRequest
+{
+    public string? Username { get; set; } 
+    public string? Password { get; set; }
+}

@@ -1,0 +1,69 @@
+using quasatix.Data;
+using quasatix.Models;
+using System;
+using System.Linq;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Options;
+using Microsoft.Extensions.Primitives;
+using Microsoft.Net.Http.Headers;
+
+namespace quasatix.Controllers
+{
+    [ApiController]
+    [Route("api/[controller]")]
+    public class DeviceController : ControllerBase
+    {
+        private readonly AppDbContext _context;
+
+        public DeviceController(AppDbContext context)
+        {
+            _context = context;
+        }
+
+        [HttpPost("getdevicedata")]
+        [Authorize]
+        public IActionResult getDeviceData([FromBody] DeviceRequest request)
+        {
+            try
+            {
+                var id = request.Id;
+
+                var latestPressure = _context.Pressures
+          .Where(p => p.IdSpot == id)
+          .OrderByDescending(p => p.Timestamp)
+          .Select(p => new { Pressure = (double)p.PsiValue, Timestamp = p.Timestamp.ToString("yyyy-MM-dd HH:mm:ss") })
+          .FirstOrDefault();
+
+                var batteryValue = _context.Batteries
+                    .Where(b => b.IdSpot == id)
+                    .OrderByDescending(b => b.Timestamp)
+                    .Select(b => new { Batt = b.Batt })
+                    .FirstOrDefault();
+
+                var signal = _context.Signals
+                        .Where(s => s.IdSpot == id)
+                        .Select(b => new { Signal = b.SignalStrength })
+                        .FirstOrDefault();
+
+
+
+                return Ok(new
+                {
+                    pressure = latestPressure.Pressure,
+                    battery = batteryValue.Batt,
+                    signal = signal.Signal,
+                    timestamp = latestPressure.Timestamp
+                });
+            }
+            catch (Exception ex)
+            {
+                return BadRequest(new { message = $"Error: {ex.Message}" });
+            }
+        }
+    }
+
+}

@@ -1,0 +1,110 @@
+using quasatix.Data;
+using quasatix.Models;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Options;
+using Microsoft.Extensions.Primitives;
+using Microsoft.Net.Http.Headers;
+
+namespace quasatix.Controllers
+{
+    [ApiController]
+    [Route("api/[controller]")]
+    public class RecordController : ControllerBase
+    {
+        private readonly AppDbContext _context;
+
+        public RecordController(AppDbContext context)
+        {
+            _context = context;
+        }
+
+        [HttpPost("set")]
+        public IActionResult SetRecord([FromForm] RecordRequest request)
+        {
+            try
+            {
+
+                TimeZoneInfo jakartaTimeZone = TimeZoneInfo.FindSystemTimeZoneById("Asia/Jakarta");
+                DateTime jakartaTime = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, jakartaTimeZone);
+
+                int idSpot = Convert.ToInt32(request.IdSpot);
+
+                var lastUpdate = _context.Pressures.Where(p => p.IdSpot == request.IdSpot)
+              .OrderByDescending(p => p.Timestamp)
+              .Select(p => p.Timestamp).FirstOrDefault();
+
+                var diff = (jakartaTime - lastUpdate).TotalSeconds;
+
+                var gapSecond = diff;
+
+                double signalGap = gapSecond / 125 * 100.00;
+
+                signalGap = 100 - signalGap;
+
+                var signal = _context.Signals.Where(s => s.IdSpot == request.IdSpot).FirstOrDefault();
+
+                if (signal != null)
+                {
+                    signal.SignalStrength = (int)signalGap;
+                    signal.LastUpdate = jakartaTime;
+                    signal.GapSecond = (int)gapSecond;
+                    _context.Signals.Update(signal);
+                }
+                else
+                {
+                    var newSignal = new Signal
+                    {
+                        IdSpot = request.IdSpot,
+                        SignalStrength = (int)signalGap,
+                        LastUpdate = jakartaTime,
+                        GapSecond = (int)gapSecond
+                    };
+
+                    _context.Signals.Add(newSignal);
+                }
+
+
+
+
+                var voltage = request.BattValue + 0.5;
+                double batteryPercentage = ((voltage - 11) / (13.2 - 11)) * 100;
+
+                // Batasin nilai biar gak lebih dari 100%
+                if (batteryPercentage > 100)
+                    batteryPercentage = 100;
+
+
+
+
+                var batteryRecord = new Battery
+                {
+                    IdSpot = idSpot.ToString(),
+                    Batt = (float)batteryPercentage,
+                    IsActive = 1,
+                    Timestamp = jakartaTime
+
+                };
+
+                _context.Batteries.Add(batteryRecord);
+
+
+                var pressureRecord = new Pressure { PsiValue = request.PsiValue, Timestamp = jakartaTime , IdSpot = request.IdSpot };
+                _context.Pressures.Add(pressureRecord);
+
+                _context.SaveChanges();
+
+
+
+                return Ok(new { message = "record has been saved" });
+            }
+            catch (Exception ex)
+            {
+                return BadRequest(new { message = ex.Message });
+            }
+        }
+
+    }
+}

@@ -1,0 +1,7 @@
+namespace quasatix.Models
+{
+    public class ApproveCodeRequest
+    {
+        public int Appcode { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace quasatix.Models
+{
+    public class BatteryRequest
+    {
+        public int Idspot { get; set; }
+    }
+}

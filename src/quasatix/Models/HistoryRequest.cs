@@ -1,0 +1,8 @@
+namespace quasatix.Models
+{
+    public class HistoryRequest
+    {
+        public string DateFilter { get; set; } = null!;
+        public int TimeFilter { get; set; }
+    }
+}

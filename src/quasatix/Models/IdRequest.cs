@@ -1,0 +1,7 @@
+namespace quasatix.Models
+{
+    public class IdRequest
+    {
+        public int Id { get; set; }
+    }
+}

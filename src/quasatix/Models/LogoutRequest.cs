@@ -1,0 +1,7 @@
+namespace quasatix.Models
+{
+    public class LogoutRequest
+    {
+        public string? AuthToken { get; set; }
+    }
+}

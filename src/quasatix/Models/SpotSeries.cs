@@ -1,0 +1,12 @@
+namespace quasatix.Models
+{
+    public class SpotSeries
+    {
+        public string? Id { get; set; }
+        public string? Date { get; set; }
+        public string? Timespan { get; set; }
+        public int Datacap { get; set; }
+        public bool Firstrequest { get; set; }
+        public int Timesplit { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace quasatix.Models
+{
+    public class TokenRequest
+    {
+        public string? Token { get; set; }
+    }
+}
