@@ -39,9 +39,9 @@ namespace quasatix.Controllers
           .FirstOrDefault();
 
                 var batteryValue = _context.Batteries
-                    .Where(b => b.IdSpot == id)
+                    .Where(b => b.IdSpot == Convert.ToInt32(id))
                     .OrderByDescending(b => b.Timestamp)
-                    .Select(b => new { Batt = b.Batt })
+                    .Select(b => new { Batt = b.BattValue })
                     .FirstOrDefault();
 
                 var signal = _context.Signals

@@ -81,8 +81,8 @@ namespace quasatix.Controllers
 
                 var batteryRecord = new Battery
                 {
-                    IdSpot = idSpot.ToString(),
-                    Batt = (float)batteryPercentage,
+                    IdSpot = idSpot,
+                    BattValue = (int)batteryPercentage,
                     IsActive = 1,
                     Timestamp = jakartaTime
 

@@ -16,6 +16,8 @@ namespace quasatix.Data
         public DbSet<WaQueue> WaQueues { get; set; } = null!;
         public DbSet<WaSpvNumber> WaSpvNumbers { get; set; } = null!;
         public DbSet<AuthLog> AuthLogs { get; set; } = null!;
+        public DbSet<FlowData> FlowDatas { get; set; } = null!;
+        public DbSet<Signal> Signals { get; set; } = null!;
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
             base.OnModelCreating(modelBuilder);

@@ -8,5 +8,6 @@ namespace quasatix.Models
         public int IdSpot { get; set; }
         public int BattValue { get; set; }
         public DateTime Timestamp { get; set; }
+        public int IsActive { get; set; }
     }
 }
