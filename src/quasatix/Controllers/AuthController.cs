@@ -270,7 +270,7 @@ namespace quasatix.Controllers
                 }
 
                 var httpClient = _httpClientFactory.CreateClient();
-                var response = await httpClient.PostAsync("https://www.google.com/recaptcha/api/siteverify",
+                var response = await httpClient.PostAsync(_config["Recaptcha:VerifyUrl"] ?? "https://www.google.com/recaptcha/api/siteverify",
                     new FormUrlEncodedContent(new[]
                     {
                         new KeyValuePair<string, string>("secret", reCaptchaSecret),
