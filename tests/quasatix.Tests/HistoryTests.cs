@@ -60,4 +60,14 @@ public class HistoryTests : IClassFixture<ApiFactory>
         var trimmed = await Post("tocsv", new { dateFilter = Day, timeFilter = 60, idFilter = new[] { 1, 62 }, trimFilter = 61 });
         Assert.Single((await trimmed.Content.ReadAsStringAsync()).Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
     }
+
+    [Fact]
+    public async Task Checkforlowest_answers_the_readings_of_the_day_below_psi()
+    {
+        api.AddPressures("63", ($"{Day} 08:00", 100), ($"{Day} 09:00", 90), ($"{Day} 10:00", 70), ($"{Day} 11:00", 95), ("2026-03-13 08:00", 10));
+
+        var low = await Json(await Post("checkforlowest", new { dateFilter = Day, psi = 95, idSpot = 63 }));
+        Assert.Equal(new[] { 90.0, 70.0 }, low.EnumerateArray().Select(r => r.GetProperty("psiValue").GetDouble()).Order().Reverse());
+        Assert.Empty((await Json(await Post("checkforlowest", new { dateFilter = Day, psi = 70, idSpot = 63 }))).EnumerateArray());
+    }
 }

@@ -283,7 +283,7 @@ namespace quasatix.Controllers
                     Console.WriteLine("Data tidak ditemukan");
                 }
 
-                return Ok();
+                return Ok(data);
             }
             catch (Exception ex)
             {
