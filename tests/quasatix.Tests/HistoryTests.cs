@@ -22,7 +22,7 @@ public class HistoryTests : IClassFixture<ApiFactory>
     async Task<HttpResponseMessage> Post(string route, object body) =>
         await (await api.Client()).PostAsJsonAsync("api/history/" + route, body);
 
-    static object Spots(JsonElement slot, string id, string avg) => slot.GetProperty("data").EnumerateArray()
+    static List<(int, double)> Spots(JsonElement slot, string id, string avg) => slot.GetProperty("data").EnumerateArray()
         .Select(s => (s.GetProperty(id).GetInt32(), Math.Round(s.GetProperty(avg).GetDouble(), 2))).ToList();
 
     [Fact]
