@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.IdentityModel.Tokens.Jwt;
+using System.Security.Claims;
 using quasatix.Models;
 using Xunit;
 using static quasatix.Tests.ApiFactory;
@@ -133,7 +135,8 @@ public class AuthTests(ApiFactory api) : IClassFixture<ApiFactory>
         var client = await api.Client();
         var email = api.NewUser("operator");
         var user = (await Json(await client.PostAsJsonAsync("api/auth/login", new { username = email, password = Password }))).GetProperty("user");
-        Assert.Equal(3, user.GetProperty("token").GetString()!.Split('.').Length);
+        var jwt = new JwtSecurityTokenHandler().ReadJwtToken(user.GetProperty("token").GetString());
+        Assert.Equal("operator", jwt.Claims.Single(c => c.Type == ClaimTypes.Role).Value);
         Assert.Equal("operator", user.GetProperty("role").GetString());
         Assert.Equal(api.Db(db => db.Users.Single(u => u.Email == email).Id), user.GetProperty("id").GetInt32());
 

@@ -278,7 +278,7 @@ namespace quasatix.Controllers
                     }));
 
                 var jsonString = await response.Content.ReadAsStringAsync();
-                var jsonDoc = JsonDocument.Parse(jsonString);
+                using var jsonDoc = JsonDocument.Parse(jsonString);
                 var root = jsonDoc.RootElement;
                 bool success = root.GetProperty("success").GetBoolean();
 
@@ -305,7 +305,7 @@ namespace quasatix.Controllers
                 }
 
                 // Generate Jawt Token
-                var token = GenerateJwtToken(getUser.Email);
+                var token = GenerateJwtToken(getUser.Email, getUser.Role);
 
                 // Find old request with active status
                 var existingQrAuth = _context.QrAuths.FirstOrDefault(q => q.Username == request.Username && q.IsScanned == 0 && q.IsActive == 0 && q.Approved == 0 && q.IsRejected == 0);
@@ -423,7 +423,7 @@ namespace quasatix.Controllers
                 }
 
                 // Generate JWT Token
-                var token = GenerateJwtToken(user.Email);
+                var token = GenerateJwtToken(user.Email, user.Role);
 
                 return Ok(new
                 {
@@ -444,7 +444,7 @@ namespace quasatix.Controllers
 
         }
 
-        private string GenerateJwtToken(string username)
+        private string GenerateJwtToken(string username, string? role)
         {
 
             var secretKey = quasatix.Helpers.Encryption.DecryptJwt(_config["JwtSettings:SecretKey"]); // Key yg sama dgn di Program.cs
@@ -465,7 +465,7 @@ namespace quasatix.Controllers
                 var claims = new[]
                 {
                 new Claim(ClaimTypes.Name, username), // Jika menggunakan email, ganti dengan u.Username
-                new Claim(ClaimTypes.Role, "admin")
+                new Claim(ClaimTypes.Role, role ?? "")
                 };
 
                 var token = new JwtSecurityToken(
@@ -480,7 +480,7 @@ namespace quasatix.Controllers
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
-                return null;
+                throw;
             }
 
         }
