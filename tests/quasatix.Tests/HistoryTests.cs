@@ -61,6 +61,19 @@ public class HistoryTests : IClassFixture<ApiFactory>
         Assert.Single((await trimmed.Content.ReadAsStringAsync()).Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
     }
 
+    [Theory]
+    [InlineData("gethistdata")]
+    [InlineData("getsplittedhistdata")]
+    [InlineData("tocsv")]
+    public async Task A_bad_date_answers_400_with_the_message_and_no_stack_trace(string route)
+    {
+        var response = await Post(route, new { dateFilter = "bad", timeFilter = 60, idFilter = new[] { 1 } });
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        var body = await Json(response);
+        Assert.True(body.TryGetProperty("message", out _));
+        Assert.False(body.TryGetProperty("stackTrace", out _));
+    }
+
     [Fact]
     public async Task Checkforlowest_answers_the_readings_of_the_day_below_psi()
     {

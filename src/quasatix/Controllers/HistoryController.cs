@@ -126,7 +126,7 @@ namespace quasatix.Controllers
             }
             catch (Exception ex)
             {
-                return BadRequest(new { message = ex.Message, stackTrace = ex.StackTrace });
+                return BadRequest(new { message = ex.Message });
             }
         }
 
@@ -247,7 +247,7 @@ namespace quasatix.Controllers
             catch (Exception ex)
             {
                 Console.WriteLine($"Error: {ex.Message} | StackTrace: {ex.StackTrace}");
-                return BadRequest(new { message = ex.Message, stackTrace = ex.StackTrace });
+                return BadRequest(new { message = ex.Message });
             }
         }
         // POST: api/history/checkforlowest
@@ -499,7 +499,7 @@ namespace quasatix.Controllers
             catch (Exception ex)
             {
                 Console.WriteLine($"Error: {ex.Message} | StackTrace: {ex.StackTrace}");
-                return BadRequest(new { message = ex.Message, stackTrace = ex.StackTrace });
+                return BadRequest(new { message = ex.Message });
             }
         }
     }
