@@ -44,6 +44,23 @@ public class ReadingTests(ApiFactory api) : IClassFixture<ApiFactory>
     }
 
     [Fact]
+    public async Task Getdevicedata_answers_the_newest_of_several_signal_rows()
+    {
+        api.AddPressures("45", ("2026-03-02 10:00", 60));
+        api.Db(db =>
+        {
+            db.Batteries.Add(new Battery { IdSpot = 45, BattValue = 70, Timestamp = At("2026-03-02 10:00") });
+            db.Signals.Add(new Signal { IdSpot = "45", SignalStrength = 10, LastUpdate = At("2026-03-01 10:00") });
+            db.SaveChanges();
+            db.Signals.Add(new Signal { IdSpot = "45", SignalStrength = 90, LastUpdate = At("2026-03-02 10:00") });
+            return db.SaveChanges();
+        });
+
+        var device = await Json(await (await api.Client()).PostAsJsonAsync("api/device/getdevicedata", new { id = "45" }));
+        Assert.Equal(90, device.GetProperty("signal").GetInt32());
+    }
+
+    [Fact]
     public async Task Getbatterylevel_answers_the_latest_battery_row()
     {
         api.Db(db =>

@@ -36,7 +36,7 @@ namespace quasatix.Controllers
                 return Ok(
                     new
                     {
-                        lastUpdate = fetch.Timestamp
+                        lastUpdate = fetch?.Timestamp
                     }
                 );
 

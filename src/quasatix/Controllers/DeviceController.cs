@@ -46,6 +46,7 @@ namespace quasatix.Controllers
 
                 var signal = _context.Signals
                         .Where(s => s.IdSpot == id)
+                        .OrderByDescending(s => s.LastUpdate)
                         .Select(b => new { Signal = b.SignalStrength })
                         .FirstOrDefault();
 
@@ -53,10 +54,10 @@ namespace quasatix.Controllers
 
                 return Ok(new
                 {
-                    pressure = latestPressure.Pressure,
-                    battery = batteryValue.Batt,
-                    signal = signal.Signal,
-                    timestamp = latestPressure.Timestamp
+                    pressure = latestPressure?.Pressure,
+                    battery = batteryValue?.Batt,
+                    signal = signal?.Signal,
+                    timestamp = latestPressure?.Timestamp
                 });
             }
             catch (Exception ex)
