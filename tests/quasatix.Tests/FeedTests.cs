@@ -22,6 +22,7 @@ public class FeedTests(ApiFactory api) : IClassFixture<ApiFactory>
         AddFlow("kas", 1.234f, now.AddMinutes(-1));
         AddFlow("kas", 2.0f, now.AddMinutes(-2));
         AddFlow("kas", 100f, now.AddMinutes(-10));
+        AddFlow("kas", null, now.AddMinutes(-3));
         AddFlow("kas2", 3.0f, now.AddMinutes(-1));
 
         var graph = (await Json(await (await api.Client()).GetAsync("api/flow/getBsnwLatestData"))).GetProperty("graph");
@@ -52,11 +53,12 @@ public class FeedTests(ApiFactory api) : IClassFixture<ApiFactory>
     {
         AddFlow("fl1", 8f, At("2026-03-15 02:00"));
         AddFlow("fl1", 9f, At("2026-03-16 02:00"));
+        AddFlow("fl1", 11f, At("2026-03-15 18:30"));
         AddFlow("fl2", 10f, At("2026-03-15 02:00"));
 
         var rows = (await Json(await (await api.Client()).PostAsJsonAsync("api/flow/getFlowData", new { spot_Id = "fl1", date = "2026-03-15" })))
             .GetProperty("result").EnumerateArray().Select(r => r.GetProperty("flow_rate").GetDouble());
-        Assert.Equal(new[] { 8.0 }, rows);
+        Assert.Equal(new[] { 8.0, 11.0 }, rows);
     }
 
     [Fact]

@@ -44,18 +44,17 @@ namespace quasatix.controllers
                 DateTime fiveMinutesAgo = nowJakarta.AddMinutes(-5);
 
                 var chartDataA = _context.FlowDatas
-                    .Where(p => p.Spot_Id == idSpotA && p.Timestamp >= fiveMinutesAgo && p.Timestamp <= nowJakarta)
+                    .Where(p => p.Spot_Id == idSpotA && p.Timestamp >= fiveMinutesAgo && p.Timestamp <= nowJakarta && p.Flow_Rate != null)
                     .Select(p => p.Flow_Rate)
                     .ToList();
 
                 var chartDataB = _context.FlowDatas
-                    .Where(p => p.Spot_Id == idSpotB && p.Timestamp >= fiveMinutesAgo && p.Timestamp <= nowJakarta)
+                    .Where(p => p.Spot_Id == idSpotB && p.Timestamp >= fiveMinutesAgo && p.Timestamp <= nowJakarta && p.Flow_Rate != null)
                     .Select(p => p.Flow_Rate)
                     .ToList();
 
-                // Flow_Rate is nullable; a null in the window would make the cast throw and fall
-                // into the catch. An empty window reports 0, e.g. readings 1.234 and 2.0 average
-                // to 1.62.
+                // Flow_Rate is nullable; null readings are left out above, so the cast never sees
+                // one. An empty window reports 0, e.g. readings 1.234 and 2.0 average to 1.62.
                 double avgFlowA = chartDataA.Any() ? Math.Round(chartDataA.Select(p => (double)p!).Average(), 2) : 0;
                 double avgFlowB = chartDataB.Any() ? Math.Round(chartDataB.Select(p => (double)p!).Average(), 2) : 0;
 
@@ -156,8 +155,8 @@ namespace quasatix.controllers
 
                 // Query with Jakarta range
                 var data = _context.FlowDatas
-                    .Where(p => p.Spot_Id == id && p.Timestamp >= jakartaDate && p.Timestamp <= endJakarta).AsEnumerable()
-                    .Where(p => TimeZoneInfo.ConvertTimeFromUtc(p.Timestamp, jakartaZone).Date == startJakarta.Date)
+                    .Where(p => p.Spot_Id == id && p.Timestamp >= startJakarta && p.Timestamp <= endJakarta).AsEnumerable()
+                    .Where(p => p.Timestamp.Date == startJakarta.Date)
                     .Select(p => new { timestamp = p.Timestamp, flow_rate = p.Flow_Rate, velocity = p.Velocity })
                     .OrderBy(p => p.timestamp)
                     .ToList();

@@ -8,7 +8,7 @@ namespace quasatix.Models
         public int Id { get; set; }
         public string? Spot_Id { get; set; } // Tambahkan properti ini agar cocok dengan tabel MySQL
         /// <summary>
-        /// Readings may be null; averaging code casts them to double and assumes none are null.
+        /// Readings may be null; averaging code leaves null readings out before casting them to double.
         /// </summary>
         public Single? Flow_Rate { get; set; }
         public Single? Velocity { get; set; }
