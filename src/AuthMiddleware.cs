@@ -122,6 +122,7 @@ public class AuthMiddleware
         catch (System.Exception error)
         {
             Console.WriteLine(error.Message);
+            throw;
         }
     }
 }

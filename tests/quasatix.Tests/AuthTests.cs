@@ -193,6 +193,13 @@ public class AuthTests(ApiFactory api) : IClassFixture<ApiFactory>
     }
 
     [Fact]
+    public async Task Token_gate_lets_a_failure_behind_it_through_as_a_500()
+    {
+        var response = await (await api.Client()).PostAsJsonAsync("api/data/getspotdata", new { id = "1", date = "bad" });
+        Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+    }
+
+    [Fact]
     public async Task Authorize_routes_also_check_the_jwt_itself()
     {
         api.Db(db =>
