@@ -44,6 +44,9 @@ namespace quasatix.Controllers
 
                 signalGap = 100 - signalGap;
 
+                if (signalGap < 0)
+                    signalGap = 0;
+
                 var signal = _context.Signals.Where(s => s.IdSpot == request.IdSpot).FirstOrDefault();
 
                 if (signal != null)
@@ -72,9 +75,11 @@ namespace quasatix.Controllers
                 var voltage = request.BattValue + 0.5;
                 double batteryPercentage = ((voltage - 11) / (13.2 - 11)) * 100;
 
-                // Batasin nilai biar gak lebih dari 100%
+                // Batasin nilai biar gak lebih dari 100% atau kurang dari 0%
                 if (batteryPercentage > 100)
                     batteryPercentage = 100;
+                if (batteryPercentage < 0)
+                    batteryPercentage = 0;
 
 
 
