@@ -4,9 +4,8 @@ using quasatix.Data;
 using quasatix.Models;
 using System.Globalization;
 using System;
-using Microsoft.AspNetCore.Http.Features;
 
-namespace quasatix.controllers
+namespace quasatix.Controllers
 {
     /// <summary>
     /// Routes resolve to api/Flow/...; spots "kas" and "kas2" are fixed in the two sensor
@@ -143,15 +142,11 @@ namespace quasatix.controllers
             try
             {
                 var id = request.Spot_Id;
-                var jakartaZone = TimeZoneInfo.FindSystemTimeZoneById("Asia/Jakarta");
                 // Unlike the other endpoint, Date goes through culture-dependent DateTime.Parse,
                 // so any parseable form is accepted.
                 var jakartaDate = DateTime.SpecifyKind(DateTime.Parse(request.Date), DateTimeKind.Unspecified);
                 var startJakarta = jakartaDate.Date; // 00:00 Jakarta
                 var endJakarta = startJakarta.AddDays(1).AddTicks(-1); // 23:59.999 Jakarta
-
-                // Convert Jakarta start time to UTC
-                var startUtc = TimeZoneInfo.ConvertTimeToUtc(startJakarta, jakartaZone);
 
                 // Query with Jakarta range
                 var data = _context.FlowDatas
