@@ -6,10 +6,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.Options;
-using Microsoft.Extensions.Primitives;
-using Microsoft.Net.Http.Headers;
 
 namespace quasatix.Controllers
 {
@@ -26,7 +22,7 @@ namespace quasatix.Controllers
 
         [HttpPost("getdevicedata")]
         [Authorize]
-        public IActionResult getDeviceData([FromBody] DeviceRequest request)
+        public IActionResult GetDeviceData([FromBody] DeviceRequest request)
         {
             try
             {
@@ -35,7 +31,7 @@ namespace quasatix.Controllers
                 var latestPressure = _context.Pressures
           .Where(p => p.IdSpot == id)
           .OrderByDescending(p => p.Timestamp)
-          .Select(p => new { Pressure = (double)p.PsiValue, Timestamp = p.Timestamp.ToString("yyyy-MM-dd HH:mm:ss") })
+          .Select(p => new { Pressure = p.PsiValue, Timestamp = p.Timestamp.ToString("yyyy-MM-dd HH:mm:ss") })
           .FirstOrDefault();
 
                 var batteryValue = _context.Batteries

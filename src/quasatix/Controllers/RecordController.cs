@@ -3,10 +3,6 @@ using quasatix.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.Options;
-using Microsoft.Extensions.Primitives;
-using Microsoft.Net.Http.Headers;
 
 namespace quasatix.Controllers
 {
@@ -36,22 +32,20 @@ namespace quasatix.Controllers
               .OrderByDescending(p => p.Timestamp)
               .Select(p => p.Timestamp).FirstOrDefault();
 
-                var diff = (jakartaTime - lastUpdate).TotalSeconds;
+                var gapSecond = (jakartaTime - lastUpdate).TotalSeconds;
 
-                var gapSecond = diff;
+                double signalStrength = gapSecond / 125 * 100.00;
 
-                double signalGap = gapSecond / 125 * 100.00;
+                signalStrength = 100 - signalStrength;
 
-                signalGap = 100 - signalGap;
-
-                if (signalGap < 0)
-                    signalGap = 0;
+                if (signalStrength < 0)
+                    signalStrength = 0;
 
                 var signal = _context.Signals.Where(s => s.IdSpot == request.IdSpot).FirstOrDefault();
 
                 if (signal != null)
                 {
-                    signal.SignalStrength = (int)signalGap;
+                    signal.SignalStrength = (int)signalStrength;
                     signal.LastUpdate = jakartaTime;
                     signal.GapSecond = (int)gapSecond;
                     _context.Signals.Update(signal);
@@ -61,7 +55,7 @@ namespace quasatix.Controllers
                     var newSignal = new Signal
                     {
                         IdSpot = request.IdSpot,
-                        SignalStrength = (int)signalGap,
+                        SignalStrength = (int)signalStrength,
                         LastUpdate = jakartaTime,
                         GapSecond = (int)gapSecond
                     };
