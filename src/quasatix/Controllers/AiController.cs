@@ -1,8 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using System.Net.Http.Headers;
-using System.Text.Json;
 using System.Linq;
 using System;
 using System.Globalization;
@@ -55,8 +53,8 @@ namespace quasatix.Controllers
             try
             {
                 string id = request.Id;
-                int withTime = 24;
-                int samplMinute = request.Gap;
+                int timespan = 24;
+                int sampleMinutes = request.Gap;
 
                 // Get date from plt
                 DateTime utcDate = DateTimeOffset.Parse(request.Date, null, DateTimeStyles.AssumeUniversal).UtcDateTime;
@@ -74,7 +72,7 @@ namespace quasatix.Controllers
                     : new DateTime(pltDate.Year, pltDate.Month, pltDate.Day, 23, 59, 59, DateTimeKind.Local); // Use current date with 23:59 time
 
                 // Build start and end time to query
-                DateTime startTime = (withTime == 24) ? new DateTime(pltDate.Year, pltDate.Month, pltDate.Day, 0, 0, 0, DateTimeKind.Local) : effectiveEnd.AddHours(-withTime);
+                DateTime startTime = (timespan == 24) ? new DateTime(pltDate.Year, pltDate.Month, pltDate.Day, 0, 0, 0, DateTimeKind.Local) : effectiveEnd.AddHours(-timespan);
                 DateTime endTime = effectiveEnd;
 
                 // Query
@@ -87,13 +85,12 @@ namespace quasatix.Controllers
                 var result = data
                     .GroupBy(p =>
                     {
-                        long sampleTick = 60L * 10_000_000L;
-                        return new DateTime((p.Timestamp.Ticks / sampleTick / samplMinute) * samplMinute * sampleTick);
+                        return new DateTime((p.Timestamp.Ticks / TimeSpan.TicksPerMinute / sampleMinutes) * sampleMinutes * TimeSpan.TicksPerMinute);
                     })
                     // Each time group
                     .Select(g =>
                     {
-                        // Make me a dictionary so I can easily look up by id
+                        // Dictionary of average psi by id, for easy lookup
                         var psiById = g
                             .GroupBy(p => p.IdSpot)
                             .ToDictionary(grp => grp.Key, grp => grp.Average(p => p.PsiValue));

@@ -18,17 +18,17 @@ namespace quasatix.Controllers
 
 
         [HttpPost("getbatterylevel")]
-        public IActionResult GetBattery([FromBody] BatteryRequest battery)
+        public IActionResult GetBattery([FromBody] BatteryRequest request)
         {
             try
             {
-                int Idspot = battery.Idspot;
+                int idSpot = request.Idspot;
 
 
                 // Sorting newest first lets FirstOrDefault return the latest reading. A spot with
                 // no readings yields null, which is returned as a success, not an error.
                 var data = _context.Batteries
-                    .Where(p => p.IdSpot == Idspot)
+                    .Where(p => p.IdSpot == idSpot)
                     .OrderByDescending(g => g.Timestamp)
                     .Select(g => new
                     {
