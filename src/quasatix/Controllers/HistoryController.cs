@@ -168,7 +168,7 @@ namespace quasatix.Controllers
                 var idFilterStrings = idFilter.Select(i => i.ToString()).ToList();
 
                 // Ambil data berdasarkan filter
-                var groupedData = _context.Pressures
+                var pressureData = _context.Pressures
                     .Where(p => p.Timestamp >= startOfDay && p.Timestamp < endOfDay)
                     .Where(p => idFilterStrings.Contains(p.IdSpot)) // Pastikan filter ini valid untuk MySQL
                     .Select(p => new
@@ -189,7 +189,7 @@ namespace quasatix.Controllers
                 }
 
                 // Proses data agar sesuai dengan interval
-                var formattedData = groupedData
+                var formattedData = pressureData
                     .GroupBy(p =>
                     {
                         double diffMinutes = (p.Timestamp - startOfDay).TotalMinutes;
@@ -208,7 +208,7 @@ namespace quasatix.Controllers
                     })
                     .ToList();
 
-                // **Optimasi: Gunakan Dictionary untuk akses lebih cepat**
+                // Optimasi: Gunakan Dictionary untuk akses lebih cepat
                 var intervalLookup = formattedData
                     .GroupBy(g => g.IntervalIndex)
                     .ToDictionary(grp => grp.Key, grp => grp.Select(x => new { x.IdSpot, x.AvgPsiValues }).ToList());
@@ -222,7 +222,7 @@ namespace quasatix.Controllers
                     // therefore always has one entry per slot, in time order.
                     if (intervalLookup.TryGetValue(idx, out var intervalData))
                     {
-                        // **Gunakan Dictionary untuk akses lebih cepat**
+                        // Gunakan Dictionary untuk akses lebih cepat
                         spotsWithData = intervalData
                             .Select(d => new { IdSpot = int.Parse(d.IdSpot), AvgPsiValues = d.AvgPsiValues })
                             .OrderBy(x => x.IdSpot)
@@ -276,7 +276,7 @@ namespace quasatix.Controllers
                                 p.Timestamp.Month == localizedDate.Month &&
                                 p.Timestamp.Day == localizedDate.Day &&
                                 p.PsiValue < psi)
-                    .ToList(); ;
+                    .ToList();
 
                 if (!data.Any())
                 {
@@ -345,7 +345,7 @@ namespace quasatix.Controllers
                 var idFilterStrings = idFilter.Select(i => i.ToString()).ToList();
 
                 // ambil data berdasarkan filter
-                var groupedData = _context.Pressures
+                var pressureData = _context.Pressures
                     .Where(p => p.Timestamp >= startOfDay && p.Timestamp < endOfDay)
                     .Where(p => idFilterStrings.Contains(p.IdSpot))
                     .Select(p => new
@@ -366,7 +366,7 @@ namespace quasatix.Controllers
                 }
 
                 // proses data agar sesuai dengan interval
-                var formattedData = groupedData
+                var formattedData = pressureData
                     .GroupBy(p =>
                     {
                         var diffMinutes = (p.Timestamp - startOfDay).TotalMinutes;
@@ -442,22 +442,22 @@ namespace quasatix.Controllers
                         }
                     }
 
-                    // **1. Hanya tulis jika semua spot memiliki data (tidak ada null)**
-                    bool allSpotsHaveData = spotValuesDict.Values.All(spotValues => spotValues.HasValue);
+                    // 1. Hanya tulis jika semua spot memiliki data (tidak ada null)
+                    bool allSpotsHaveData = spotValuesDict.Values.All(spotValue => spotValue.HasValue);
                     // Slots where any requested spot has no reading are left out. Rows need not be
                     // consecutive in time, and a day with no complete slot yields just the header.
                     if (!allSpotsHaveData)
                     {
-                        continue; // **Skip penulisan ke CSV jika ada spot tanpa data**
+                        continue; // Skip penulisan ke CSV jika ada spot tanpa data
                     }
 
-                    // **2. Filter trimFilter hanya berdasarkan spot pertama**
-                    bool allSpotBelowTrimFilter = !spotValuesDict.ContainsKey(firstSpotId) ||
+                    // 2. Filter trimFilter hanya berdasarkan spot pertama
+                    bool firstSpotBelowTrimFilter = !spotValuesDict.ContainsKey(firstSpotId) ||
                                                 spotValuesDict[firstSpotId] == null ||
                                                 spotValuesDict[firstSpotId] < trimFilter;
 
-                    // **Jika spot pertama < trimFilter, hentikan penulisan baris**
-                    if (allSpotBelowTrimFilter)
+                    // Jika spot pertama < trimFilter, hentikan penulisan baris
+                    if (firstSpotBelowTrimFilter)
                     {
                         // The row is dropped when the first requested spot's unrounded average is
                         // below TrimFilter, while equal values stay. With TrimFilter 50, an
@@ -473,12 +473,12 @@ namespace quasatix.Controllers
                     // susun nilai spot dalam urutan yang diminta
                     foreach (var spot in idFilterStrings)
                     {
-                        var spotValues = spotValuesDict[spot];
-                        if (spotValues.HasValue)
+                        var spotValue = spotValuesDict[spot];
+                        if (spotValue.HasValue)
                         {
                             // F2 with the invariant culture always uses a dot and two decimals, so
                             // values never add a comma to the row.
-                            csvBuilder.Append($",{spotValues.Value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)}");
+                            csvBuilder.Append($",{spotValue.Value.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)}");
                         }
                         else
                         {
