@@ -82,17 +82,17 @@ namespace quasatix.Controllers
         {
             int code = request.Appcode;
 
-            var getCode = _context.QrAuths.FirstOrDefault(u => u.ApprovalCode == code && u.IsRejected == 0);
+            var qrAuth = _context.QrAuths.FirstOrDefault(u => u.ApprovalCode == code && u.IsRejected == 0);
 
-            if (getCode == null)
+            if (qrAuth == null)
             {
                 return BadRequest(new { error = "Code not found" });
             }
 
-            getCode.IsRejected = 1;
-            getCode.Approved = 0;
-            getCode.IsScanned = 0;
-            getCode.IsActive = 0;
+            qrAuth.IsRejected = 1;
+            qrAuth.Approved = 0;
+            qrAuth.IsScanned = 0;
+            qrAuth.IsActive = 0;
 
             _context.SaveChanges();
 
@@ -105,15 +105,15 @@ namespace quasatix.Controllers
         {
             int code = request.Appcode;
 
-            var getCode = _context.QrAuths.FirstOrDefault(u => u.ApprovalCode == code && u.Approved == 0 && u.IsRejected == 0);
+            var qrAuth = _context.QrAuths.FirstOrDefault(u => u.ApprovalCode == code && u.Approved == 0 && u.IsRejected == 0);
 
-            if (getCode == null)
+            if (qrAuth == null)
             {
                 return BadRequest(new { error = "Code not found" });
             }
 
-            getCode.Approved = 1;
-            getCode.IsActive = 1;
+            qrAuth.Approved = 1;
+            qrAuth.IsActive = 1;
 
             _context.SaveChanges();
 
@@ -124,15 +124,15 @@ namespace quasatix.Controllers
         [HttpPost("setqueueread")]
         public IActionResult SetQueueRead([FromBody] IdRequest request)
         {
-            int Id = request.Id;
-            var getmessage = _context.WaQueues.FirstOrDefault(u => u.Id == Id);
+            int id = request.Id;
+            var message = _context.WaQueues.FirstOrDefault(u => u.Id == id);
 
-            if (getmessage == null)
+            if (message == null)
             {
                 return BadRequest(new { error = "Message not found" });
             }
 
-            _context.WaQueues.Remove(getmessage);
+            _context.WaQueues.Remove(message);
             _context.SaveChanges();
 
 
@@ -143,24 +143,24 @@ namespace quasatix.Controllers
         [HttpGet("getwaqueue")]
         public IActionResult GetWaQueue()
         {
-            var getmessages = _context.WaQueues.ToList();
+            var messages = _context.WaQueues.ToList();
 
-            return Ok(new { status = 200, message = "ok", data = getmessages });
+            return Ok(new { status = 200, message = "ok", data = messages });
         }
 
         // Cancel Scan
         [HttpPost("cancelqr")]
         public IActionResult CancelQr([FromBody] TokenRequest request)
         {
-            string Token = request.Token;
-            var getScanedToken = _context.QrAuths.FirstOrDefault(u => u.QrToken == Token);
+            string token = request.Token;
+            var qrAuth = _context.QrAuths.FirstOrDefault(u => u.QrToken == token);
 
-            if (getScanedToken == null)
+            if (qrAuth == null)
             {
                 return BadRequest(new { error = "Token not found" });
             }
 
-            _context.QrAuths.Remove(getScanedToken);
+            _context.QrAuths.Remove(qrAuth);
             _context.SaveChanges();
 
             return Ok(new { status = 200, message = "success" });
@@ -172,19 +172,19 @@ namespace quasatix.Controllers
         [HttpPost("getqrstatus")]
         public IActionResult GetQrStatus([FromBody] TokenRequest request)
         {
-            var getStatus = _context.QrAuths.FirstOrDefault(u => u.QrToken == request.Token);
+            var qrAuth = _context.QrAuths.FirstOrDefault(u => u.QrToken == request.Token);
 
-            if (getStatus == null)
+            if (qrAuth == null)
             {
                 return StatusCode(403, new { error = "No token found in db", status = 403 });
             }
 
-            if (getStatus.Approved == 1)
+            if (qrAuth.Approved == 1)
             {
-                return Ok(new { status = 200, message = "ok", authorized = true, authToken = getStatus.AuthToken, scanned = getStatus.IsScanned, isActive = getStatus.IsActive, rejected = getStatus.IsRejected });
+                return Ok(new { status = 200, message = "ok", authorized = true, authToken = qrAuth.AuthToken, scanned = qrAuth.IsScanned, isActive = qrAuth.IsActive, rejected = qrAuth.IsRejected });
             }
             else
-                return Ok(new { status = 200, message = "ok", authorized = false, authToken = "", scanned = getStatus.IsScanned, isActive = getStatus.IsActive, rejected = getStatus.IsRejected });
+                return Ok(new { status = 200, message = "ok", authorized = false, authToken = "", scanned = qrAuth.IsScanned, isActive = qrAuth.IsActive, rejected = qrAuth.IsRejected });
 
         }
         // Scanned qr
@@ -206,8 +206,7 @@ namespace quasatix.Controllers
                     return StatusCode(403, new { error = "No token found in db", status = 403 });
                 }
 
-                string AuthToken = tokenData.AuthToken;
-                string QrToken = tokenData.QrToken;
+                string qrToken = tokenData.QrToken;
 
                 // Update QR
                 tokenData.IsScanned = 1;
@@ -215,10 +214,10 @@ namespace quasatix.Controllers
                 tokenData.Longitude = longitude;
                 _context.SaveChanges();
 
-                string Username = tokenData.Username;
-                var getUser = _context.Users.FirstOrDefault(u => u.Email == Username);
+                string username = tokenData.Username;
+                var user = _context.Users.FirstOrDefault(u => u.Email == username);
 
-                if (getUser == null)
+                if (user == null)
                 {
                     return BadRequest(new { error = "User not found" });
                 }
@@ -233,9 +232,9 @@ namespace quasatix.Controllers
                     var waMessage = new WaQueue
                     {
                         Target = number,
-                        User = Username,
+                        User = username,
                         Date = formatDate,
-                        ActionCode = codeVerif.ToString() ?? "",
+                        ActionCode = codeVerif.ToString(),
                         UserLat = latitude,
                         UserLon = longitude,
                         Callsign = "welrorio"
@@ -247,7 +246,7 @@ namespace quasatix.Controllers
                 await _context.SaveChangesAsync();
 
 
-                return Ok(new { status = 200, message = "Scan success!", qrtoken = QrToken });
+                return Ok(new { status = 200, message = "Scan success!", qrtoken = qrToken });
 
             }
             catch (Exception error)
@@ -288,24 +287,24 @@ namespace quasatix.Controllers
                 }
 
                 // Find User
-                var getUser = _context.Users
+                var user = _context.Users
                 .FirstOrDefault(u => u.Email == request.Username);
 
-                if (getUser == null)
+                if (user == null)
                 {
                     return Unauthorized(new { error = "Username atau password salah!" });
                 }
 
                 // verify password
-                bool isPasswordValid = BCrypt.Net.BCrypt.Verify(request.Password, getUser.Password);
+                bool isPasswordValid = BCrypt.Net.BCrypt.Verify(request.Password, user.Password);
                 if (!isPasswordValid)
                 {
                     return Unauthorized(new { error = "Username atau password salah!" });
 
                 }
 
-                // Generate Jawt Token
-                var token = GenerateJwtToken(getUser.Email, getUser.Role);
+                // Generate JWT Token
+                var token = GenerateJwtToken(user.Email, user.Role);
 
                 // Find old request with active status
                 var existingQrAuth = _context.QrAuths.FirstOrDefault(q => q.Username == request.Username && q.IsScanned == 0 && q.IsActive == 0 && q.Approved == 0 && q.IsRejected == 0);
@@ -337,12 +336,12 @@ namespace quasatix.Controllers
                 _context.QrAuths.Add(newQrAuth);
                 _context.SaveChanges();
 
-                if (getUser.Role == "admin")
+                if (user.Role == "admin")
                 {
-                    return Ok(new { username = request.Username, role = getUser.Role, authToken = token, qrToken = qrToken });
+                    return Ok(new { username = request.Username, role = user.Role, authToken = token, qrToken = qrToken });
                 }
                 else
-                    return Ok(new { qrtoken = qrToken, username = request.Username, role = getUser.Role, auth = token });
+                    return Ok(new { qrtoken = qrToken, username = request.Username, role = user.Role, auth = token });
 
             }
             catch (Exception e)
@@ -359,7 +358,7 @@ namespace quasatix.Controllers
 
 
         [HttpPost("logout")]
-        public IActionResult clientLogout(LogoutRequest request)
+        public IActionResult ClientLogout(LogoutRequest request)
         {
             if (request == null)
             {
@@ -373,14 +372,14 @@ namespace quasatix.Controllers
                 return BadRequest(new { error = "Token is required" });
             }
 
-            var getToken = _context.QrAuths.FirstOrDefault(u => u.AuthToken == token);
+            var qrAuth = _context.QrAuths.FirstOrDefault(u => u.AuthToken == token);
 
-            if (getToken == null)
+            if (qrAuth == null)
             {
                 return BadRequest(new { error = "Token not found" });
             }
 
-            _context.QrAuths.Remove(getToken);
+            _context.QrAuths.Remove(qrAuth);
             _context.SaveChanges();
 
             return Ok(new { status = 200, message = "success" });
@@ -393,19 +392,19 @@ namespace quasatix.Controllers
         {
             try
             {
-                // ถ้าไม่มี body
+                // No body, or a field missing
                 if (loginRequest == null || string.IsNullOrWhiteSpace(loginRequest.Username) || string.IsNullOrWhiteSpace(loginRequest.Password))
                 {
                     return BadRequest(new { error = "Username dan password harus diisi!" });
                 }
 
-                // ถ้า DB ไม่มี user
+                // No database connection
                 if (_context.Users == null)
                 {
                     return StatusCode(500, new { error = "Database tidak terhubung!" });
                 }
 
-                // หา user จากชื่อ
+                // Find the user by name
                 var user = _context.Users
                     .SingleOrDefault(u => u.Email == loginRequest.Username);
 
@@ -414,7 +413,7 @@ namespace quasatix.Controllers
                     return Unauthorized(new { error = "Username atau password salah!" });
                 }
 
-                // ตรวจสอบรหัสผ่าน (bcrypt เทียบ plaintext กับ hash DB)
+                // Check the password (bcrypt compares the plain text with the hash in the DB)
                 bool passwordMatch = BCrypt.Net.BCrypt.Verify(loginRequest.Password, user.Password);
 
                 if (!passwordMatch)
