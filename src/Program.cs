@@ -16,8 +16,8 @@ class Program
         var secretKeyJwt = jwtSettings["SecretKey"];
 
         // Dekripsi pakai Encryption.DecryptJwt yang sudah didefinisikan di helper
-        var jwtkey = Encryption.DecryptJwt(secretKeyJwt!);
-        var secretKeyBytes = Encoding.UTF8.GetBytes(jwtkey);
+        var jwtKey = Encryption.DecryptJwt(secretKeyJwt!);
+        var secretKeyBytes = Encoding.UTF8.GetBytes(jwtKey);
 
         builder.WebHost.UseUrls("http://localhost:5289");
 
